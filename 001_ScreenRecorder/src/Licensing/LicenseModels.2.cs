@@ -26,11 +26,11 @@ public sealed record TrialEnrollmentRequest(
     string ProductId,
     string AppVersion,
     string InstallationId,
-    string TrialCode);
+    string? TrialCode);
 
 public sealed record TrialEnrollmentResponse(
     string SignedLicenseToken,
-    string TrialCode,
+    string? TrialCode,
     DateTimeOffset TrialExpiresAtUtc,
     int OfflineGraceHours);
 

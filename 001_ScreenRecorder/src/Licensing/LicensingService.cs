@@ -230,7 +230,7 @@ public sealed partial class LicensingService : IDisposable
             // matching the disk; AcceptToken follows the same order.
             SaveState(next);
             _state = next;
-            // With no token and no trial code this gives Available with FreeLite, unless
+            // With no token and no trial code this gives FreeLite mode and entitlements, unless
             // _loadFailed is still set.
             SetStatus(CachedStatus(), "explicit user deactivation");
         }
@@ -304,7 +304,7 @@ public sealed partial class LicensingService : IDisposable
             LicenseValidationState.LocalStateError);
         if (string.IsNullOrWhiteSpace(_state.SignedLicenseToken))
         {
-            return new LicenseStatus(string.IsNullOrWhiteSpace(_state.TrialCode) ? LicenseMode.Available : LicenseMode.VerificationRequired,
+            return new LicenseStatus(string.IsNullOrWhiteSpace(_state.TrialCode) ? LicenseMode.FreeLite : LicenseMode.VerificationRequired,
                 LicenseEntitlements.FreeLite, null, !string.IsNullOrWhiteSpace(_state.TrialCode), LicenseValidationState.NotChecked);
         }
         try
@@ -338,9 +338,9 @@ public sealed partial class LicensingService : IDisposable
         // A trial with no end time or an end time already passed loses its entitlements.
         if (trial && (token.LicenseExpiresAtUtc is not { } trialEnd || trialEnd <= now))
             return new LicenseStatus(LicenseMode.VerificationRequired, LicenseEntitlements.FreeLite, token.LicenseExpiresAtUtc, true, validation);
-        // Once RefreshAfterUtc has passed, the mode is GracePeriod for trials and full licenses
+        // Once RefreshAfterUtc has passed, the mode is Grace for trials and full licenses
         // alike, and the token's entitlements are kept.
-        return new LicenseStatus(token.RefreshAfterUtc <= now ? LicenseMode.GracePeriod : trial ? LicenseMode.Trial : LicenseMode.Licensed,
+        return new LicenseStatus(token.RefreshAfterUtc <= now ? LicenseMode.Grace : trial ? LicenseMode.Trial : LicenseMode.Active,
             token.Entitlements, token.LicenseExpiresAtUtc, trial, validation);
     }
 
