@@ -23,3 +23,20 @@ public sealed class AreaCreatedEventArgs : EventArgs
     public EditorTool Tool { get; }
     public System.Windows.Int32Rect Area { get; }
 }
+
+public sealed class TextCreatedEventArgs : EventArgs
+{
+    public TextCreatedEventArgs(string text, Point position, System.Windows.Media.Color color, double fontSize)
+    {
+        Text = text; Position = position; Color = color; FontSize = fontSize;
+    }
+    public string Text { get; }
+    public Point Position { get; }
+    public System.Windows.Media.Color Color { get; }
+    public double FontSize { get; }
+    /// <summary>
+    /// Set when the text re-edits an existing item, which then is replaced rather than added.
+    /// </summary>
+    public Guid? EditId { get; init; }
+    public System.Windows.Media.Brush? Brush { get; init; }
+}

@@ -14,6 +14,8 @@ public static class LegalDocuments
     public const string SupportEmail = "contact@vendor.example";
     public const string SupportUri = "mailto:contact@vendor.example";
 
+    public const string PrivacyStatus = "Политика конфиденциальности на согласовании";
+
     public const string PrivacyText = "Политика конфиденциальности находится на согласовании. Утверждённая редакция пока недоступна в этой сборке. Ссылка на неё будет добавлена после утверждения.\n\nПринятие условий использования не является согласием на обработку персональных данных.\n\nПо вопросам конфиденциальности: contact@vendor.example.";
     /// <summary>
     /// Throws when the resource is missing. Because it runs from a static initializer, that

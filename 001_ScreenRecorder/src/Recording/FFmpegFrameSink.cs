@@ -408,7 +408,7 @@ public sealed class FFmpegFrameSink : IVideoFrameSink, IAsyncDisposable
     /// Searches the application directory first, then each PATH entry in order, and uses the first
     /// ffmpeg.exe found.
     /// </summary>
-    private static string FindFFmpeg()
+    internal static string FindFFmpeg()
     {
         var local = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
         if (File.Exists(local)) return local;

@@ -11,7 +11,7 @@ public sealed class MediaItem : INotifyPropertyChanged
 {
     private ImageSource? _thumbnail;
 
-    public MediaItem(string title, string timestamp, MediaItemType type, string filePath)
+    public MediaItem(string title, string timestamp, MediaType type, string filePath)
     {
         Title = title;
         Timestamp = timestamp;
@@ -23,7 +23,7 @@ public sealed class MediaItem : INotifyPropertyChanged
 
     public string Timestamp { get; }
 
-    public MediaItemType Type { get; }
+    public MediaType Type { get; }
 
     public string FilePath { get; }
 

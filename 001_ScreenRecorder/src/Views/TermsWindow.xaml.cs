@@ -27,7 +27,7 @@ namespace ScreenRecorder.Views
             // example, a 1040-high work area gives 1008. This uses MinHeight as set in XAML,
             // before privacy mode lowers it.
             MaxHeight = Math.Max(MinHeight, SystemParameters.WorkArea.Height - 32);
-            RevisionText.Text = $"Редакция от {LegalDocuments.TermsPublishedRevision}";
+            RevisionText.Text = $"Редакция от {LegalDocuments.TermsRevision}";
             // A null store means nothing can be recorded, so the accept button is hidden and the
             // exit button is relabelled to read as a plain close.
             if (acceptance == null)
@@ -49,11 +49,9 @@ namespace ScreenRecorder.Views
                 PrivacySeparator.Text = "";
                 PrivacyStatus.Visibility = Visibility.Collapsed;
             }
-            // The three privacy messages are joined by blank lines so that CreateDocument turns
+            // PrivacyText joins its three messages by blank lines so that CreateDocument turns
             // each one into its own paragraph.
-            DocumentViewer.Document = CreateDocument(privacyOnly
-                ? $"{LegalDocuments.PrivacyUnavailableMessage}\n\n{LegalDocuments.NotPersonalDataConsent}\n\n{LegalDocuments.PrivacyContactMessage}"
-                : LegalDocuments.TermsText);
+            DocumentViewer.Document = CreateDocument(privacyOnly ? LegalDocuments.PrivacyText : LegalDocuments.TermsText);
         }
 
         /// <summary>
@@ -134,6 +132,6 @@ namespace ScreenRecorder.Views
         private void PrivacyLink_Click(object sender, RoutedEventArgs e)
         { new TermsWindow(privacyOnly: true) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog(); }
         private void SupportLink_Click(object sender, RoutedEventArgs e)
-        { Process.Start(new ProcessStartInfo("mailto:support@vendor.example") { UseShellExecute = true }); }
+        { Process.Start(new ProcessStartInfo(LegalDocuments.SupportUri) { UseShellExecute = true }); }
     }
 }
