@@ -242,7 +242,7 @@ public partial class RecentMediaPanel : UserControl
         e.Handled = true;
     }
 
-    private static BitmapImage LoadBitmap(string filePath)
+    internal static BitmapImage LoadBitmap(string filePath)
     {
         // FileShare.ReadWrite lets the file be opened even while another handle is writing to it.
         using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

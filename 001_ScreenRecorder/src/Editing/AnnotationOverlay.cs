@@ -1,6 +1,6 @@
 /*
  * Event data that pairs the editor tool used with either the points of a drawn annotation or an
- * integer pixel rectangle for a selected area.
+ * integer pixel rectangle for a selected area, and the text the viewport's text editor produced.
  */
 using System.Windows;
 using WpfCanvas = System.Windows.Controls.Canvas;

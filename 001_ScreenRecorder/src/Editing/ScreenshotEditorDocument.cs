@@ -9,6 +9,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using ScreenRecorder.Controls;
 
 namespace ScreenRecorder.Editing;
 
@@ -19,7 +20,7 @@ public sealed class ScreenshotEditorDocument
     private State _state;
     private State _saved;
 
-    public ScreenshotEditorDocument(string filePath) : this(filePath, Load(filePath))
+    public ScreenshotEditorDocument(string filePath) : this(filePath, RecentMediaPanel.LoadBitmap(filePath))
     {
     }
 
@@ -224,18 +225,6 @@ public sealed class ScreenshotEditorDocument
                 }
             }
         }
-    }
-
-    private static BitmapSource Load(string filePath)
-    {
-        using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = stream;
-        image.EndInit();
-        image.Freeze();
-        return image;
     }
 
     private sealed record State(BitmapSource Base, IReadOnlyList<EditableText> Texts, BitmapSource Image);

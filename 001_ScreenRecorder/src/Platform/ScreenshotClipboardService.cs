@@ -3,10 +3,9 @@
  * a moment, so a busy clipboard is tried again for about two seconds before the error reaches the
  * caller. Runs on the UI thread, which owns the clipboard.
  */
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Media.Imaging;
+using ScreenRecorder.Controls;
 
 namespace ScreenRecorder.Platform;
 
@@ -14,15 +13,7 @@ public static class ScreenshotClipboardService
 {
     public static async Task CopyAsync(string path)
     {
-        var image = new BitmapImage();
-        await using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-        {
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = stream;
-            image.EndInit();
-        }
-        image.Freeze();
+        var image = RecentMediaPanel.LoadBitmap(path);
         for (var attempt = 1; ; attempt++)
         {
             try
