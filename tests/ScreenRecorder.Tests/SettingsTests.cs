@@ -5,7 +5,6 @@ using ScreenRecorder.Settings;
 
 namespace ScreenRecorder.Tests;
 
-[Collection("settings file")]
 public class SettingsTests
 {
     [Fact]
