@@ -83,6 +83,21 @@ public class LicensingTests
         Assert.Equal("not encrypted", File.ReadAllText(stateFile));
     }
 
+    [Fact]
+    public async Task ADamagedDeviceIdStopsActivationBeforeAnyRequest()
+    {
+        var stateFile = Path.Combine(TestEnvironment.NewFolder(), "license-state.dat");
+        File.WriteAllText(stateFile + ".device-id", "{ damaged");
+        var server = new LicenceServer();
+        using var service = NewService(server, stateFile);
+
+        var error = await Assert.ThrowsAsync<LicensingException>(() => service.StartTrialAsync());
+
+        Assert.Equal(LicenseValidationState.LocalStateError, error.Failure);
+        Assert.Equal(LicenseValidationState.LocalStateError, service.Status.Validation);
+        Assert.Empty(server.Requests);
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.Unauthorized, null, LicenseValidationState.AuthorizationError, "Сервер не смог подтвердить")]
     [InlineData(HttpStatusCode.Forbidden, "license_revoked", LicenseValidationState.Revoked, "Лицензия отозвана.")]

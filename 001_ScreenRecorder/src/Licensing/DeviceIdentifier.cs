@@ -1,7 +1,8 @@
 /*
  * Keeps the installation id in a sidecar file next to the licence state, bound to this machine by a
  * hash of Windows' MachineGuid. The first call writes the state's id; a sidecar written on another
- * machine (a copied profile) yields a new id. IO and access errors reach the caller.
+ * machine (a copied profile) yields a new id. IO and access errors, and a damaged sidecar, reach the
+ * caller.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -18,13 +19,13 @@ public static class DeviceIdentifier
             (machineGuidProvider ?? ReadMachineGuid)() ?? string.Empty)));
         if (File.Exists(sidecarPath))
         {
-            try
-            {
-                var stored = JsonSerializer.Deserialize<Sidecar>(File.ReadAllText(sidecarPath));
-                if (stored is not null && stored.Machine == machine && !string.IsNullOrWhiteSpace(stored.InstallationId))
-                    return stored.InstallationId;
-            }
-            catch (JsonException) { }
+            Sidecar? stored;
+            // A damaged sidecar is not taken for another machine's: the caller stops activation
+            // rather than run under a new identity.
+            try { stored = JsonSerializer.Deserialize<Sidecar>(File.ReadAllText(sidecarPath)); }
+            catch (JsonException ex) { throw new IOException("Файл идентификатора устройства повреждён.", ex); }
+            if (stored is not null && stored.Machine == machine && !string.IsNullOrWhiteSpace(stored.InstallationId))
+                return stored.InstallationId;
             installationId = Guid.NewGuid().ToString("N");
         }
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sidecarPath))!);
