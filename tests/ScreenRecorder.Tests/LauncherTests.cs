@@ -18,7 +18,8 @@ public class LauncherTests
         File.WriteAllBytes(installer, script);
         File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-        using var app = Process.Start("sleep", "2")!;
+        // The app stays until it has answered the launcher, then exits, as CompleteUpdateShutdown does.
+        using var app = Process.Start(new ProcessStartInfo("cat") { RedirectStandardInput = true })!;
         // Windows' start time to the tick, as the stand-in in stubs/exact-start-time.c gives it to the launcher.
         var bootTime = long.Parse(File.ReadLines("/proc/stat").First(l => l.StartsWith("btime ")).Split(' ')[1]);
         var startJiffies = long.Parse(File.ReadAllText($"/proc/{app.Id}/stat").Split(')')[^1].Split(' ')[20]);
@@ -45,6 +46,7 @@ public class LauncherTests
         Assert.False(File.Exists(marker));
         await pipe.WriteAsync(new byte[] { 1 }, wait.Token);
         await pipe.FlushAsync(wait.Token);
+        app.StandardInput.Close();
         await launcher.WaitForExitAsync(wait.Token);
 
         Assert.True(app.HasExited);
