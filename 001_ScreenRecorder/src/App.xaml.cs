@@ -1,7 +1,7 @@
 /*
  * Starts the app: one instance only (the named mutex the update launcher also checks), old update
  * folders swept, settings loaded, the terms accepted once (the app exits otherwise), the licence
- * read, the trial offer on a clean first run, then the main window, minimized when Windows starts
+ * read, the trial offer on a new installation only, then the main window, minimized when Windows starts
  * the app at sign-in (--startup).
  */
 using System.Windows;
@@ -40,7 +40,13 @@ public partial class App : Application
         }
 
         _licensing = new LicensingService();
-        if (_licensing.NeedsTrialEnrollment) new TrialWelcomeWindow(_licensing).ShowDialog();
+        if (settings.IsNewInstallation)
+        {
+            if (_licensing.NeedsTrialEnrollment) new TrialWelcomeWindow(_licensing).ShowDialog();
+            // The first run leaves its settings behind, so the next start is no longer a new installation.
+            try { settings.Save(); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
 
         var main = new MainWindow(settings, _licensing);
         if (e.Args.Contains("--startup")) main.WindowState = WindowState.Minimized;

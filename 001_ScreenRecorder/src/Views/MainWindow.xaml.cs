@@ -116,7 +116,14 @@ public partial class MainWindow : Window
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
-        if (_session is null && !_recordingBusy) return;
+        if (_session is null && !_recordingBusy)
+        {
+            // Each open editor asks about its unsaved edits; one that stays open keeps the app open.
+            foreach (var editor in Application.Current.Windows.OfType<ScreenshotEditorWindow>().ToList()) editor.Close();
+            e.Cancel = _openEditors > 0;
+            if (!e.Cancel) SaveDeviceNames();
+            return;
+        }
         MessageBox.Show(this, "Идёт запись. Остановите её перед закрытием ScreenRecorder.", "ScreenRecorder",
             MessageBoxButton.OK, MessageBoxImage.Information);
         e.Cancel = true;
@@ -248,7 +255,12 @@ public partial class MainWindow : Window
         SaveSettings();
     }
 
-    private void DeviceName_LostFocus(object sender, RoutedEventArgs e)
+    private void DeviceName_LostFocus(object sender, RoutedEventArgs e) => SaveDeviceNames();
+
+    /// <summary>
+    /// Also before a recording starts and when the window closes: the box may still have focus then.
+    /// </summary>
+    private void SaveDeviceNames()
     {
         _settings.Current.MicrophoneDeviceName = MicrophoneNameTextBox.Text.Trim();
         _settings.Current.CameraDeviceName = CameraNameTextBox.Text.Trim();
@@ -375,6 +387,7 @@ public partial class MainWindow : Window
     private async Task StartRecordingAsync()
     {
         if (_updateShutdown) return;
+        SaveDeviceNames();
         var current = _settings.Current;
         var entitled = _licensing.Status.Entitlements;
         var captureCursor = current.CaptureCursor;

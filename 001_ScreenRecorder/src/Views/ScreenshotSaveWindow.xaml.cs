@@ -28,6 +28,8 @@ public partial class ScreenshotSaveWindow : Window
         {
             Filter = "PNG (*.png)|*.png",
             DefaultExt = ".png",
+            // The copy never replaces a file, so the dialog does not offer to.
+            OverwritePrompt = false,
             InitialDirectory = Path.GetDirectoryName(PathTextBox.Text) ?? string.Empty,
             FileName = Path.GetFileName(PathTextBox.Text)
         };
