@@ -1,4 +1,7 @@
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
+using ScreenRecorder.Capture;
 using ScreenRecorder.Recording;
 using ScreenRecorder.Stubs;
 
@@ -41,6 +44,37 @@ public class RecordingSessionTests
         var report = File.ReadAllLines(Path.ChangeExtension(output, null) + "-camera-sync.txt");
         var composited = long.Parse(report.Single(l => l.StartsWith("CameraFramesComposited: ")).Split(' ')[1]);
         Assert.InRange(composited, 1, info.Frames);
+        var duration = double.Parse(report.Single(l => l.StartsWith("DurationSeconds: ")).Split(' ')[1], CultureInfo.InvariantCulture);
+        Assert.InRange(duration, 0, session.Elapsed.TotalSeconds + 0.5);
+    }
+
+    [Fact]
+    public async Task FramesTheScreenRefusesAreSkippedAndTheRecordingGoesOn()
+    {
+        var videos = TestEnvironment.NewFolder();
+        var screen = new StandInScreen();
+        var calls = 0;
+        // GDI refuses frames 6 to 10, as it does while the lock screen shows.
+        (VideoFrame, CaptureDisplay) Capture() => ++calls is > 5 and <= 10 ? throw new Win32Exception() : screen.Capture();
+        await using var session = new RecordingSession(Capture, videos, null, null, false, framesPerSecond: 10);
+
+        await session.StartAsync();
+        await Task.Delay(2000);
+        var output = await session.StopAsync();
+
+        Assert.InRange((await RecordingSegmentMerger.InspectAsync(output)).Frames, 10, 20);
+        Assert.Equal([output], Directory.EnumerateFileSystemEntries(videos));
+    }
+
+    [Fact]
+    public async Task ARecordingThatNeverStartedLeavesNoWorkFolder()
+    {
+        var videos = TestEnvironment.NewFolder();
+        // System audio (WASAPI loopback) does not start here, after the first part has.
+        await using var session = new RecordingSession(new StandInScreen().Capture, videos, null, null, true);
+
+        await Assert.ThrowsAsync<PlatformNotSupportedException>(session.StartAsync);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(videos));
     }
 
     [Fact]

@@ -2,11 +2,12 @@
  * One screen recording, driven by the main window. Frames are captured at a fixed rate and written
  * to an FFmpegFrameSink as segment_N.mp4 parts in a work folder beside the videos; when the sink's
  * FFmpeg dies, recording goes on in a new part. The camera, when named, is composited into each
- * frame and its timing reported beside the recording; system audio, when asked for, is recorded
- * alongside and added at the end. StopAsync merges the parts into the final file and removes the
- * work folder; when any step fails the parts stay there for recovery and the error reaches the
- * caller.
+ * frame and its timing reported beside the recording when the capture stops; system audio, when
+ * asked for, is recorded alongside and added at the end. StopAsync merges the parts into the final
+ * file and removes the work folder; when any step fails the parts stay there for recovery and the
+ * error reaches the caller. A recording that never started leaves no work folder.
  */
+using System.ComponentModel;
 using System.Diagnostics;
 using ScreenRecorder.Capture;
 
@@ -51,16 +52,26 @@ public sealed class RecordingSession : IAsyncDisposable
     public async Task StartAsync()
     {
         Directory.CreateDirectory(WorkFolder);
-        var (first, display) = _captureScreen();
-        await StartSegmentAsync(first.Width, first.Height);
-        if (_cameraDeviceName is not null)
+        try
         {
-            _camera = new CameraFrameReader(_cameraDeviceName, display);
-            _cameraDiagnostics = new CameraSyncDiagnostics(OutputPath);
+            var (first, display) = _captureScreen();
+            await StartSegmentAsync(first.Width, first.Height);
+            if (_cameraDeviceName is not null)
+            {
+                _camera = new CameraFrameReader(_cameraDeviceName, display);
+                _cameraDiagnostics = new CameraSyncDiagnostics(OutputPath);
+            }
+            if (_systemAudio) _systemAudioRecorder = new SystemAudioRecorder(Path.Combine(WorkFolder, "system-audio.wav"));
+            _clock.Start();
+            _loop = Task.Run(() => CaptureLoopAsync(first.Width, first.Height, _stop.Token));
         }
-        if (_systemAudio) _systemAudioRecorder = new SystemAudioRecorder(Path.Combine(WorkFolder, "system-audio.wav"));
-        _clock.Start();
-        _loop = Task.Run(() => CaptureLoopAsync(first.Width, first.Height, _stop.Token));
+        catch
+        {
+            // A recording that never started leaves no work folder behind.
+            await DisposeAsync();
+            Directory.Delete(WorkFolder, recursive: true);
+            throw;
+        }
     }
 
     public async Task<string> StopAsync()
@@ -71,7 +82,6 @@ public sealed class RecordingSession : IAsyncDisposable
         if (_systemAudioRecorder is not null)
             await FFmpegAudioMuxService.AddSystemAudioAsync(merged, OutputPath, Path.Combine(WorkFolder, "system-audio.wav"),
                 hasMicrophone: _microphoneDeviceName is not null);
-        _cameraDiagnostics?.Save();
         Directory.Delete(WorkFolder, recursive: true);
         return OutputPath;
     }
@@ -127,7 +137,11 @@ public sealed class RecordingSession : IAsyncDisposable
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1.0 / _framesPerSecond));
         while (await NextTickAsync(timer, token))
         {
-            var (frame, display) = _captureScreen();
+            VideoFrame frame;
+            CaptureDisplay display;
+            // A frame the screen refuses (the secure desktop or the lock screen shows) is skipped.
+            try { (frame, display) = _captureScreen(); }
+            catch (Win32Exception) { continue; }
             // A display whose size changed mid-recording no longer fits the part's raw frame size.
             if (frame.Width != width || frame.Height != height) continue;
             if (_camera is not null)
@@ -145,6 +159,9 @@ public sealed class RecordingSession : IAsyncDisposable
                 await _sink!.WriteFrameAsync(frame);
             }
         }
+        // Saved as the capture stops, before the parts are finished and merged, so the report's
+        // duration is the recording's own.
+        _cameraDiagnostics?.Save();
     }
 
     private static async Task<bool> NextTickAsync(PeriodicTimer timer, CancellationToken token)

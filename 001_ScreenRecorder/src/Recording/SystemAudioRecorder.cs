@@ -30,7 +30,14 @@ internal sealed class SystemAudioRecorder : IDisposable
             if (e.Exception is { } error) _stopped.TrySetException(error);
             else _stopped.TrySetResult();
         };
-        _capture.StartRecording();
+        try { _capture.StartRecording(); }
+        catch
+        {
+            // Nothing keeps the file open when the recording never starts.
+            _writer.Dispose();
+            _capture.Dispose();
+            throw;
+        }
     }
 
     public Task StopAsync()
