@@ -20,10 +20,11 @@ public class LauncherTests
 
         // The app stays until it has answered the launcher, then exits, as CompleteUpdateShutdown does.
         using var app = Process.Start(new ProcessStartInfo("cat") { RedirectStandardInput = true })!;
-        // Windows' start time to the tick, as the stand-in in stubs/exact-start-time.c gives it to the launcher.
+        // The app's start time to the tick, as the launcher reads it with the stand-in in stubs/exact-start-time.c:
+        // the kernel's boot time plus the process's start in jiffies, turned into seconds as .NET does.
         var bootTime = long.Parse(File.ReadLines("/proc/stat").First(l => l.StartsWith("btime ")).Split(' ')[1]);
         var startJiffies = long.Parse(File.ReadAllText($"/proc/{app.Id}/stat").Split(')')[^1].Split(' ')[20]);
-        var started = DateTime.UnixEpoch.Ticks + bootTime * TimeSpan.TicksPerSecond + startJiffies * TimeSpan.TicksPerSecond / 100;
+        var started = DateTime.UnixEpoch.Ticks + bootTime * TimeSpan.TicksPerSecond + TimeSpan.FromSeconds(startJiffies / 100.0).Ticks;
         var pipeName = "ScreenRecorder.Update." + Guid.NewGuid().ToString("N");
         await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
