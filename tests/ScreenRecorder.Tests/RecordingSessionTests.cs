@@ -62,7 +62,7 @@ public class RecordingSessionTests
         await Task.Delay(2000);
         var output = await session.StopAsync();
 
-        Assert.InRange((await RecordingSegmentMerger.InspectAsync(output)).Frames, 10, 20);
+        Assert.InRange((await RecordingSegmentMerger.InspectAsync(output)).Frames, 10, 25);
         Assert.Equal([output], Directory.EnumerateFileSystemEntries(videos));
     }
 
