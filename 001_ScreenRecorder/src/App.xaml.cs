@@ -1,8 +1,8 @@
 /*
  * Starts the app: one instance only (the named mutex the update launcher also checks), old update
  * folders swept, settings loaded, the terms accepted once (the app exits otherwise), the licence
- * read, the trial offer on a new installation only, then the main window, minimized when Windows starts
- * the app at sign-in (--startup).
+ * read, the trial offer on a new installation only, then the main window, minimized when Windows
+ * starts the app at sign-in (--startup).
  */
 using System.Windows;
 using ScreenRecorder.Legal;

@@ -97,14 +97,15 @@ public sealed class ScreenshotEditorDocument
         if (area.IsEmpty) return;
         var stride = area.Width * 4;
         var pixels = new byte[stride * area.Height];
-        new FormatConvertedBitmap(_state.Image, PixelFormats.Bgra32, null, 0).CopyPixels(area, pixels, stride, 0);
+        var source = new FormatConvertedBitmap(_state.Image, PixelFormats.Bgra32, null, 0);
+        source.CopyPixels(area, pixels, stride, 0);
         var radius = Math.Max(3, Math.Min(area.Width, area.Height) / 12);
         for (var pass = 0; pass < 3; pass++)
         {
             BoxBlur(pixels, area.Width, area.Height, radius, horizontal: true);
             BoxBlur(pixels, area.Width, area.Height, radius, horizontal: false);
         }
-        var result = new WriteableBitmap(new FormatConvertedBitmap(_state.Image, PixelFormats.Bgra32, null, 0));
+        var result = new WriteableBitmap(source);
         result.WritePixels(area, pixels, stride, 0);
         result.Freeze();
         Apply(result, []);
@@ -120,7 +121,8 @@ public sealed class ScreenshotEditorDocument
     /// The topmost text whose box holds the point, in source pixels.
     /// </summary>
     public EditableText? HitTestText(Point point) =>
-        _state.Texts.LastOrDefault(t => new Rect(t.Position, new Size(Format(t).WidthIncludingTrailingWhitespace, Format(t).Height)).Contains(point));
+        _state.Texts.LastOrDefault(t => Format(t) is var format
+            && new Rect(t.Position, new Size(format.WidthIncludingTrailingWhitespace, format.Height)).Contains(point));
 
     public BitmapSource PreviewWithoutText(Guid id) => Render(_state.Base, _state.Texts.Where(t => t.Id != id).ToList(), null);
 
