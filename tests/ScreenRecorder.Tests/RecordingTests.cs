@@ -9,7 +9,10 @@ public class RecordingTests
 {
     private static async Task<int> RecordAsync(IVideoFrameSink sink, string output, string? microphone)
     {
-        await sink.StartAsync(320, 240, 10, output, microphone);
+        using var start = new CancellationTokenSource();
+        await sink.StartAsync(320, 240, 10, output, microphone, start.Token);
+        // A token cancelled once the recording runs does not end it.
+        start.Cancel();
         const int frames = 12;
         for (var i = 0; i < frames; i++)
         {
@@ -52,7 +55,7 @@ public class RecordingTests
         var merged = await RecordingSegmentMerger.InspectAsync(output);
         Assert.Equal(30, merged.Frames);
         Assert.NotEmpty(merged.Audio);
-        Assert.Empty(Directory.EnumerateFiles(folder, "*.pending.mp4"));
+        Assert.Equal(new[] { first, second, output }.Order(), Directory.GetFiles(folder).Order());
     }
 
     [Fact]
@@ -79,6 +82,8 @@ public class RecordingTests
         await RecordingSegmentMerger.MergeAsync([only], output);
 
         Assert.Equal(File.ReadAllBytes(only), File.ReadAllBytes(output));
+        await Assert.ThrowsAsync<IOException>(() => RecordingSegmentMerger.MergeAsync([only], output));
+        Assert.Equal(new[] { only, output }.Order(), Directory.GetFiles(folder).Order());
         await Assert.ThrowsAsync<InvalidDataException>(() => RecordingSegmentMerger.MergeAsync([only, only], output + "2"));
     }
 

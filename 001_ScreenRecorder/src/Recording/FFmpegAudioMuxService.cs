@@ -135,7 +135,18 @@ public static class FFmpegAudioMuxService
         using var process = Process.Start(info)
             ?? throw new InvalidOperationException("Не удалось проверить итоговую аудиодорожку.");
         var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch
+        {
+            // The check is killed and awaited, so it no longer holds the output the caller deletes.
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+            await process.WaitForExitAsync(CancellationToken.None);
+            throw;
+        }
+
         var stderr = await stderrTask;
         if (process.ExitCode != 0)
         {

@@ -116,7 +116,9 @@ public sealed class FFmpegFrameSink : IVideoFrameSink, IAsyncDisposable
         // any wait, so an early crash still reaches Process_Exited.
         _process.EnableRaisingEvents = true;
         _process.Exited += Process_Exited;
-        _stderrTask = _process.StandardError.ReadToEndAsync(cancellationToken);
+        // The token only bounds the start; stderr is drained until FFmpeg exits, so a later
+        // cancellation cannot stall FFmpeg on a full error pipe or fail CompleteAsync.
+        _stderrTask = _process.StandardError.ReadToEndAsync(CancellationToken.None);
         _completed = false;
         _isReady = false;
 

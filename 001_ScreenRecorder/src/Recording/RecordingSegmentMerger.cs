@@ -84,71 +84,88 @@ public static class RecordingSegmentMerger
         // The random suffix keeps pending files apart; CreateNew and -n refuse to overwrite an
         // existing file.
         var temporary = $"{output}.{Guid.NewGuid():N}.pending.mp4";
-        if (segments.Count == 1)
+        try
         {
-            await using var source = new FileStream(segments[0], FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
-            await using var target = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
-            await source.CopyToAsync(target, token);
-        }
-        else
-        {
-            var list = Path.Combine(Path.GetDirectoryName(segments[0])!, "concat.txt");
-            // All parts must share one directory and match the segment_ pattern, so the bare
-            // quoted names written to the list need no escaping and pass concat's -safe 1 check.
-            if (segments.Any(s => Path.GetDirectoryName(s) != Path.GetDirectoryName(segments[0]) || !Regex.IsMatch(Path.GetFileName(s), @"^segment_[a-zA-Z0-9_]+\.mp4$")))
-                throw new InvalidDataException("Недопустимый путь части записи.");
-            var videoSegments = segments.ToArray();
-            // When audio descriptions differ, video-only copies are concatenated instead, and the
-            // audio is supplied separately below.
-            if (infos.Any(info => info.Audio != infos[0].Audio))
+            if (segments.Count == 1)
             {
-                for (var i = 0; i < segments.Count; i++)
-                {
-                    videoSegments[i] = Path.Combine(Path.GetDirectoryName(list)!, $"segment_video_{i}_{Guid.NewGuid():N}.mp4");
-                    await RunAsync(["-v", "error", "-i", segments[i], "-map", "0:v:0", "-c:v", "copy", "-an", "-n", videoSegments[i]], token);
-                }
+                await using var source = new FileStream(segments[0], FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
+                await using var target = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
+                await source.CopyToAsync(target, token);
             }
-            // Each entry gets an explicit duration with invariant formatting, so the decimal
-            // separator is always a dot.
-            await File.WriteAllLinesAsync(list, videoSegments.SelectMany((s, i) => new[] { $"file '{Path.GetFileName(s)}'", $"duration {infos[i].VideoSeconds.ToString("0.000000000", CultureInfo.InvariantCulture)}" }), token);
-            var arguments = new List<string> { "-v", "warning", "-f", "concat", "-safe", "1", "-i", list };
-            // One continuous track covers every segment; segments without audio get generated
-            // silence.
-            if (infos.Any(info => info.Audio.Length > 0))
+            else
             {
+                var list = Path.Combine(Path.GetDirectoryName(segments[0])!, "concat.txt");
+                // All parts must share one directory and match the segment_ pattern, so the bare
+                // quoted names written to the list need no escaping and pass concat's -safe 1 check.
+                if (segments.Any(s => Path.GetDirectoryName(s) != Path.GetDirectoryName(segments[0]) || !Regex.IsMatch(Path.GetFileName(s), @"^segment_[a-zA-Z0-9_]+\.mp4$")))
+                    throw new InvalidDataException("Недопустимый путь части записи.");
+                var videoSegments = segments.ToArray();
                 var audioInput = Path.Combine(Path.GetDirectoryName(list)!, "joined-audio.pcm");
-                await using var joined = new FileStream(audioInput, FileMode.Create, FileAccess.Write);
-                for (var i = 0; i < segments.Count; i++)
+                var part = Path.Combine(Path.GetDirectoryName(list)!, "audio-part.pcm");
+                try
                 {
-                    var part = Path.Combine(Path.GetDirectoryName(list)!, "audio-part.pcm");
-                    // Samples per segment at 48 kHz, e.g. 10.01 s of video gives 480480.
-                    var frames = (long)Math.Round(infos[i].VideoSeconds * 48_000);
-                    var source = infos[i].Audio.Length > 0 ? new[] { "-i", segments[i], "-map", "0:a:0", "-vn" } : new[] { "-f", "lavfi", "-i", "anullsrc=r=48000:cl=stereo" };
-                    // apad fills short audio with silence and atrim cuts at exactly that sample
-                    // count; -y lets audio-part.pcm be reused on each pass.
-                    await RunAsync(["-v", "error", .. source, "-af", $"aresample=48000,apad,atrim=end_sample={frames},asetpts=PTS-STARTPTS", "-ar", "48000", "-ac", "2", "-f", "s16le", "-y", part], token);
-                    await using (var input = File.OpenRead(part))
+                    // When audio descriptions differ, video-only copies are concatenated instead, and the
+                    // audio is supplied separately below.
+                    if (infos.Any(info => info.Audio != infos[0].Audio))
                     {
-                        // Stereo s16le takes 4 bytes per sample, so 480480 samples must be 1921920
-                        // bytes.
-                        if (input.Length != frames * 4L) throw new InvalidDataException("Длина аудио части не совпадает с видео.");
-                        await input.CopyToAsync(joined, token);
+                        for (var i = 0; i < segments.Count; i++)
+                        {
+                            videoSegments[i] = Path.Combine(Path.GetDirectoryName(list)!, $"segment_video_{i}_{Guid.NewGuid():N}.mp4");
+                            await RunAsync(["-v", "error", "-i", segments[i], "-map", "0:v:0", "-c:v", "copy", "-an", "-n", videoSegments[i]], token);
+                        }
                     }
+                    // Each entry gets an explicit duration with invariant formatting, so the decimal
+                    // separator is always a dot.
+                    await File.WriteAllLinesAsync(list, videoSegments.SelectMany((s, i) => new[] { $"file '{Path.GetFileName(s)}'", $"duration {infos[i].VideoSeconds.ToString("0.000000000", CultureInfo.InvariantCulture)}" }), token);
+                    var arguments = new List<string> { "-v", "warning", "-f", "concat", "-safe", "1", "-i", list };
+                    // One continuous track covers every segment; segments without audio get generated
+                    // silence.
+                    if (infos.Any(info => info.Audio.Length > 0))
+                    {
+                        await using var joined = new FileStream(audioInput, FileMode.Create, FileAccess.Write);
+                        for (var i = 0; i < segments.Count; i++)
+                        {
+                            // Samples per segment at 48 kHz, e.g. 10.01 s of video gives 480480.
+                            var frames = (long)Math.Round(infos[i].VideoSeconds * 48_000);
+                            var source = infos[i].Audio.Length > 0 ? new[] { "-i", segments[i], "-map", "0:a:0", "-vn" } : new[] { "-f", "lavfi", "-i", "anullsrc=r=48000:cl=stereo" };
+                            // apad fills short audio with silence and atrim cuts at exactly that sample
+                            // count; -y lets audio-part.pcm be reused on each pass.
+                            await RunAsync(["-v", "error", .. source, "-af", $"aresample=48000,apad,atrim=end_sample={frames},asetpts=PTS-STARTPTS", "-ar", "48000", "-ac", "2", "-f", "s16le", "-y", part], token);
+                            await using (var input = File.OpenRead(part))
+                            {
+                                // Stereo s16le takes 4 bytes per sample, so 480480 samples must be 1921920
+                                // bytes.
+                                if (input.Length != frames * 4L) throw new InvalidDataException("Длина аудио части не совпадает с видео.");
+                                await input.CopyToAsync(joined, token);
+                            }
+                        }
+                        // Raw PCM has no header, so format, rate and channels are given before that input;
+                        // video is copied and audio is encoded once to AAC.
+                        arguments.AddRange(["-f", "s16le", "-ar", "48000", "-ac", "2", "-i", audioInput, "-map", "0:v:0", "-map", "1:a:0", "-c:v", "copy", "-c:a", "aac", "-b:a", "192k"]);
+                    }
+                    else arguments.AddRange(["-map", "0:v:0", "-c:v", "copy", "-an"]);
+                    arguments.AddRange(["-movflags", "+faststart", "-n", temporary]);
+                    await RunAsync(arguments.ToArray(), token);
                 }
-                // Raw PCM has no header, so format, rate and channels are given before that input;
-                // video is copied and audio is encoded once to AAC.
-                arguments.AddRange(["-f", "s16le", "-ar", "48000", "-ac", "2", "-i", audioInput, "-map", "0:v:0", "-map", "1:a:0", "-c:v", "copy", "-c:a", "aac", "-b:a", "192k"]);
+                finally
+                {
+                    // The list, the video-only copies and the PCM files only feed this join.
+                    foreach (var file in videoSegments.Except(segments).Append(list).Append(part).Append(audioInput)) File.Delete(file);
+                }
             }
-            else arguments.AddRange(["-map", "0:v:0", "-c:v", "copy", "-an"]);
-            arguments.AddRange(["-movflags", "+faststart", "-n", temporary]);
-            await RunAsync(arguments.ToArray(), token);
+            var merged = await InspectAsync(temporary, token);
+            // The frame total must match exactly, and duration may differ by at most 0.15 s.
+            if (merged.Frames != infos.Sum(i => i.Frames) || Math.Abs(merged.Seconds - infos.Sum(i => i.VideoSeconds)) > 0.15)
+                throw new InvalidDataException("Длительность или число кадров итоговой записи не совпадает с частями.");
+            // Passing false means an existing output file is never replaced.
+            File.Move(temporary, output, false);
         }
-        var merged = await InspectAsync(temporary, token);
-        // The frame total must match exactly, and duration may differ by at most 0.15 s.
-        if (merged.Frames != infos.Sum(i => i.Frames) || Math.Abs(merged.Seconds - infos.Sum(i => i.VideoSeconds)) > 0.15)
-            throw new InvalidDataException("Длительность или число кадров итоговой записи не совпадает с частями.");
-        // Passing false means an existing output file is never replaced.
-        File.Move(temporary, output, false);
+        catch
+        {
+            // The pending file is only ever renamed onto the output, so a failed merge removes it.
+            File.Delete(temporary);
+            throw;
+        }
     }
 
     /// <summary>
