@@ -77,9 +77,10 @@ public static class FFmpegAudioMuxService
         }
         catch
         {
-            // On cancellation or any other wait failure, the FFmpeg process tree is killed first,
-            // so the half-written output is no longer held open when it is deleted.
+            // On cancellation or any other wait failure, the FFmpeg process tree is killed and
+            // awaited first, so the half-written output is no longer held open when it is deleted.
             if (!process.HasExited) process.Kill(entireProcessTree: true);
+            await process.WaitForExitAsync(CancellationToken.None);
             TryDelete(destination);
             throw;
         }
