@@ -13,14 +13,17 @@ public class RecordingTests
         await sink.StartAsync(320, 240, 10, output, microphone, start.Token);
         // A token cancelled once the recording runs does not end it.
         start.Cancel();
-        const int frames = 12;
-        for (var i = 0; i < frames; i++)
+        // Frames are stamped on arrival, so a slow write spreads them: the file holds one frame
+        // per tenth of a second from the first write to the last.
+        var clock = Stopwatch.StartNew();
+        for (var i = 0; i < 12; i++)
         {
+            if (i > 0) await Task.Delay(100);
             var pixels = new byte[320 * 240 * 4];
             Array.Fill(pixels, (byte)(i * 20));
             await sink.WriteFrameAsync(new VideoFrame(320, 240, pixels));
-            await Task.Delay(100);
         }
+        var frames = (int)Math.Round(clock.Elapsed.TotalSeconds * 10) + 1;
         await sink.CompleteAsync();
         return frames;
     }
