@@ -3,7 +3,6 @@
  * integer pixel rectangle for a selected area, and the text the viewport's text editor produced.
  */
 using System.Windows;
-using WpfCanvas = System.Windows.Controls.Canvas;
 
 namespace ScreenRecorder.Editing;
 
@@ -19,9 +18,9 @@ public sealed class AnnotationCreatedEventArgs : EventArgs
 
 public sealed class AreaCreatedEventArgs : EventArgs
 {
-    public AreaCreatedEventArgs(EditorTool tool, System.Windows.Int32Rect area) { Tool = tool; Area = area; }
+    public AreaCreatedEventArgs(EditorTool tool, Int32Rect area) { Tool = tool; Area = area; }
     public EditorTool Tool { get; }
-    public System.Windows.Int32Rect Area { get; }
+    public Int32Rect Area { get; }
 }
 
 public sealed class TextCreatedEventArgs : EventArgs
