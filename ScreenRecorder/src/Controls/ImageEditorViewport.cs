@@ -372,13 +372,12 @@ public partial class ImageEditorViewport : UserControl
     {
         // For the Area tool the loupe follows the pointer even when no button is held, so the user
         // can aim before pressing.
-        Point current = Clamp(e.GetPosition(SelectionCanvas));
+        Point end = Clamp(e.GetPosition(SelectionCanvas));
         if (ActiveTool == EditorTool.Area)
-            UpdateCropMagnifier(current);
+            UpdateCropMagnifier(end);
 
         if (!_isDragging) return;
 
-        Point end = current;
         // Move and Resize are tested before the generic rectangle branch, because Area also
         // matches that branch.
         if (ActiveTool == EditorTool.Area && _cropInteraction == CropInteraction.Move)
@@ -1108,7 +1107,7 @@ public partial class ImageEditorViewport : UserControl
         PreviewImage.Source = _source;
         TextEditorPopup.IsOpen = false;
         TextEditor.Text = string.Empty;
-        var eventArgs = new TextCreatedEventArgs(
+        TextCreated?.Invoke(this, new TextCreatedEventArgs(
             text,
             position,
             AnnotationColor,
@@ -1116,8 +1115,7 @@ public partial class ImageEditorViewport : UserControl
         {
             EditId = _editingTextId,
             Brush = _textBrush
-        };
-        TextCreated?.Invoke(this, eventArgs);
+        });
         _editingTextId = null;
     }
 

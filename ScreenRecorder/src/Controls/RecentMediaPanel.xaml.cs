@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
 using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
@@ -186,7 +185,7 @@ public partial class RecentMediaPanel : UserControl
             }
 
             var data = new DataObject();
-            var files = new System.Collections.Specialized.StringCollection { media.FilePath };
+            var files = new StringCollection { media.FilePath };
             // The clipboard gets the file as a drop list and its path as text, plus the decoded
             // image for screenshots; copy: true keeps the data available after this application
             // exits.
