@@ -4,7 +4,7 @@
  * of its pixels, which the crop loupe samples. UpdateSurfaceSize then fits the surface and drops
  * any selection, preview or open text editor, because those live in canvas units. Mouse down, move
  * and up on SelectionCanvas drive one gesture whose meaning depends on ActiveTool and, for the
- * Area tool, on a CropInteraction state that the handles, the selection rectangle and the canvas
+ * Crop tool, on a CropInteraction state that the handles, the selection rectangle and the canvas
  * set between them. Finished gestures leave through the AnnotationCreated, AreaCreated and
  * TextCreated events, while a crop selection stays live until it is applied or cancelled.
  */
@@ -60,7 +60,7 @@ public partial class ImageEditorViewport : UserControl
     /// </summary>
     private CropCorner _activeCropCorner = CropCorner.BottomRight;
     /// <summary>
-    /// State of the Area tool gesture: New while a fresh rectangle is drawn, Resize or Move while a
+    /// State of the Crop tool gesture: New while a fresh rectangle is drawn, Resize or Move while a
     /// handle or the rectangle is dragged, None in between.
     /// </summary>
     private CropInteraction _cropInteraction;
@@ -162,7 +162,7 @@ public partial class ImageEditorViewport : UserControl
     /// </summary>
     public void ApplyCropSelection()
     {
-        if (ActiveTool == EditorTool.Area && SelectedPixelArea is { Width: >= 2, Height: >= 2 })
+        if (ActiveTool == EditorTool.Crop && SelectedPixelArea is { Width: >= 2, Height: >= 2 })
             CropApplyRequested?.Invoke(this, EventArgs.Empty);
     }
 
@@ -253,7 +253,7 @@ public partial class ImageEditorViewport : UserControl
             area.Height * scaleY);
 
         // ConfigureAreaPreview styles the rectangle by ActiveTool, so the dashed crop look appears
-        // only while the Area tool is active.
+        // only while the Crop tool is active.
         ConfigureAreaPreview();
         SelectionRectangle.Visibility = Visibility.Visible;
         SetCropBounds(bounds, area, bounds.BottomRight);
@@ -310,7 +310,7 @@ public partial class ImageEditorViewport : UserControl
 
         // Clamped so that a gesture starting at an edge still maps inside the image.
         _gestureStart = Clamp(e.GetPosition(SelectionCanvas));
-        if (ActiveTool == EditorTool.Area)
+        if (ActiveTool == EditorTool.Crop)
         {
             // Forgetting the old rectangle first lets the loupe choose a position without avoiding
             // it.
@@ -329,7 +329,7 @@ public partial class ImageEditorViewport : UserControl
         _gesturePoints.Add(_gestureStart);
         _isDragging = true;
 
-        if (ActiveTool == EditorTool.Area)
+        if (ActiveTool == EditorTool.Crop)
         {
             _cropInteraction = CropInteraction.New;
             // SetCropBounds shows the handles and the action panel again when the gesture ends.
@@ -339,7 +339,7 @@ public partial class ImageEditorViewport : UserControl
 
         SelectionCanvas.CaptureMouse();
 
-        if (ActiveTool is EditorTool.Area or EditorTool.Markup or EditorTool.Blur or EditorTool.Frame)
+        if (ActiveTool is EditorTool.Crop or EditorTool.Redact or EditorTool.Blur or EditorTool.Frame)
         {
             ConfigureAreaPreview();
             SelectionRectangle.Visibility = Visibility.Visible;
@@ -370,21 +370,21 @@ public partial class ImageEditorViewport : UserControl
 
     private void SelectionCanvas_MouseMove(object sender, MouseEventArgs e)
     {
-        // For the Area tool the loupe follows the pointer even when no button is held, so the user
+        // For the Crop tool the loupe follows the pointer even when no button is held, so the user
         // can aim before pressing.
         Point end = Clamp(e.GetPosition(SelectionCanvas));
-        if (ActiveTool == EditorTool.Area)
+        if (ActiveTool == EditorTool.Crop)
             UpdateCropMagnifier(end);
 
         if (!_isDragging) return;
 
-        // Move and Resize are tested before the generic rectangle branch, because Area also
+        // Move and Resize are tested before the generic rectangle branch, because Crop also
         // matches that branch.
-        if (ActiveTool == EditorTool.Area && _cropInteraction == CropInteraction.Move)
+        if (ActiveTool == EditorTool.Crop && _cropInteraction == CropInteraction.Move)
             MoveCropSelection(end);
-        else if (ActiveTool == EditorTool.Area && _cropInteraction == CropInteraction.Resize)
+        else if (ActiveTool == EditorTool.Crop && _cropInteraction == CropInteraction.Resize)
             ResizeCropSelection(end);
-        else if (ActiveTool is EditorTool.Area or EditorTool.Markup or EditorTool.Blur or EditorTool.Frame)
+        else if (ActiveTool is EditorTool.Crop or EditorTool.Redact or EditorTool.Blur or EditorTool.Frame)
             DrawSelection(_gestureStart, end);
         else if (ActiveTool == EditorTool.Freehand)
         {
@@ -416,20 +416,20 @@ public partial class ImageEditorViewport : UserControl
         _isDragging = false;
         SelectionCanvas.ReleaseMouseCapture();
         Point end = Clamp(e.GetPosition(SelectionCanvas));
-        if (ActiveTool == EditorTool.Area && _cropInteraction == CropInteraction.Move)
+        if (ActiveTool == EditorTool.Crop && _cropInteraction == CropInteraction.Move)
         {
             // Each move frame has already set the bounds, so only the action panel is re-anchored
             // to the active handle.
             _cropInteraction = CropInteraction.None;
             PositionCropActions(GetCropCornerPoint(_cropBounds, _activeCropCorner));
         }
-        else if (ActiveTool == EditorTool.Area && _cropInteraction == CropInteraction.Resize)
+        else if (ActiveTool == EditorTool.Crop && _cropInteraction == CropInteraction.Resize)
         {
             // Applies the release position once more, in case it differs from the last move event.
             ResizeCropSelection(end);
             _cropInteraction = CropInteraction.None;
         }
-        else if (ActiveTool is EditorTool.Area or EditorTool.Markup or EditorTool.Blur or EditorTool.Frame)
+        else if (ActiveTool is EditorTool.Crop or EditorTool.Redact or EditorTool.Blur or EditorTool.Frame)
             CompleteArea(end);
         else
         {
@@ -449,7 +449,7 @@ public partial class ImageEditorViewport : UserControl
     }
 
     /// <summary>
-    /// Converts the drawn rectangle to source pixels. The Area tool keeps it as a live crop
+    /// Converts the drawn rectangle to source pixels. The Crop tool keeps it as a live crop
     /// selection, while the other rectangle tools hand it out at once through AreaCreated.
     /// </summary>
     private void CompleteArea(Point end)
@@ -478,7 +478,7 @@ public partial class ImageEditorViewport : UserControl
         int endY = Math.Clamp((int)Math.Ceiling(pixelEnd.Y), startY, _source.PixelHeight);
         Int32Rect area = new(startX, startY, endX - startX, endY - startY);
 
-        if (ActiveTool == EditorTool.Area)
+        if (ActiveTool == EditorTool.Crop)
         {
             // The corner the pointer finished on becomes the active handle; for example, dragging
             // up and to the left makes TopLeft active.
@@ -501,7 +501,7 @@ public partial class ImageEditorViewport : UserControl
     /// </summary>
     private void SelectionRectangle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (ActiveTool != EditorTool.Area || SelectedPixelArea is null || _cropBounds.IsEmpty) return;
+        if (ActiveTool != EditorTool.Crop || SelectedPixelArea is null || _cropBounds.IsEmpty) return;
 
         _cropInteraction = CropInteraction.Move;
         _cropMovePointerStart = Clamp(e.GetPosition(SelectionCanvas));
@@ -518,7 +518,7 @@ public partial class ImageEditorViewport : UserControl
     /// </summary>
     private void CropHandle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (ActiveTool != EditorTool.Area
+        if (ActiveTool != EditorTool.Crop
             || _cropBounds.IsEmpty
             || sender is not FrameworkElement { Tag: string tag }
             || !Enum.TryParse(tag, out CropCorner corner))
@@ -656,13 +656,13 @@ public partial class ImageEditorViewport : UserControl
     }
 
     /// <summary>
-    /// Uses three looks: Area gets a dashed resource brush with no fill, Frame shows the final
-    /// stroke, and Markup and Blur get a light dashed outline with a translucent fill. FindResource
+    /// Uses three looks: Crop gets a dashed resource brush with no fill, Frame shows the final
+    /// stroke, and Redact and Blur get a light dashed outline with a translucent fill. FindResource
     /// throws if RecordingRainbowBrush cannot be found.
     /// </summary>
     private void ConfigureAreaPreview()
     {
-        if (ActiveTool == EditorTool.Area)
+        if (ActiveTool == EditorTool.Crop)
         {
             SelectionRectangle.Stroke = (Brush)FindResource("RecordingRainbowBrush");
             SelectionRectangle.StrokeThickness = 1.2;

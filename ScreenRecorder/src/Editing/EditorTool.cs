@@ -1,6 +1,5 @@
 /*
- * The screenshot editor's tools. The viewport names cropping Area and the opaque mask Markup; both
- * are the same values as the window's Crop and Redact.
+ * The screenshot editor's tools.
  */
 namespace ScreenRecorder.Editing;
 
@@ -13,7 +12,5 @@ public enum EditorTool
     Text,
     Blur,
     Redact,
-    Frame,
-    Area = Crop,
-    Markup = Redact
+    Frame
 }
