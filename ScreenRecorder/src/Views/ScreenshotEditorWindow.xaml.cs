@@ -333,7 +333,7 @@ public partial class ScreenshotEditorWindow : Window
     /// Keeps at most one expansion open. It is made Hidden rather than Collapsed while measured
     /// with unlimited space, so DesiredSize is known before it is placed and shown.
     /// </summary>
-    private void ShowExpansion(System.Windows.FrameworkElement element, System.Windows.FrameworkElement anchor)
+    private void ShowExpansion(FrameworkElement element, FrameworkElement anchor)
     {
         _expansionCollapseTimer.Stop();
         HideExpansions();
@@ -341,14 +341,13 @@ public partial class ScreenshotEditorWindow : Window
         element.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
 
         double panelLeft = Canvas.GetLeft(ToolPanel);
-        // Despite its name, gap holds the expansion's own desired width.
-        double gap = element.DesiredSize.Width;
+        double expansionWidth = element.DesiredSize.Width;
         double rightPosition = panelLeft + ToolPanel.Width;
         // Right of the panel if it fits inside EditorRoot, otherwise its own width to the left.
         // Example: panel at 1000 and 56 wide, expansion 160, root 1200: 1056 + 160 = 1216 > 1200,
         // so it goes to 1000 − 160 = 840.
-        double position = rightPosition + gap <= EditorRoot.ActualWidth ? rightPosition : panelLeft - gap;
-        Canvas.SetLeft(element, Math.Clamp(position, 0, Math.Max(0, EditorRoot.ActualWidth - gap)));
+        double position = rightPosition + expansionWidth <= EditorRoot.ActualWidth ? rightPosition : panelLeft - expansionWidth;
+        Canvas.SetLeft(element, Math.Clamp(position, 0, Math.Max(0, EditorRoot.ActualWidth - expansionWidth)));
 
         // Vertically it lines up with the top of the hovered selector, clamped so its bottom stays
         // inside EditorRoot.
@@ -491,7 +490,7 @@ public partial class ScreenshotEditorWindow : Window
     {
         // The Tag must spell an EditorTool member, as the markup's "Arrow" … "Frame" do; a Tag
         // that does not parse is ignored.
-        if (sender is System.Windows.FrameworkElement { Tag: string tool } &&
+        if (sender is FrameworkElement { Tag: string tool } &&
             Enum.TryParse(tool, out EditorTool editorTool))
         {
             SelectTool(editorTool);
@@ -542,7 +541,7 @@ public partial class ScreenshotEditorWindow : Window
     {
         // While text is being typed, keys are left alone, so letters do not switch tools and
         // Escape does not close the window.
-        if (Viewport.IsTextEditorOpen || e.OriginalSource is System.Windows.Controls.TextBox)
+        if (Viewport.IsTextEditorOpen || e.OriginalSource is TextBox)
             return;
         if (e.Key == Key.Escape)
         {
