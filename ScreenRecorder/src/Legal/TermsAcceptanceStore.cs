@@ -1,6 +1,6 @@
 /*
  * Records the user's acceptance of the terms of use in a JSON file and checks it against the
- * hard-coded revision string and LegalDocuments.TermsHash. HasCurrentAcceptance reads the file
+ * LegalDocuments.TermsRevision and LegalDocuments.TermsHash. HasCurrentAcceptance reads the file
  * again on every call. EnsureAccepted calls the prompt only when no valid acceptance exists, then
  * checks again, so the prompt must call Accept for a true answer to count.
  */
@@ -31,7 +31,7 @@ public sealed class TermsAcceptanceStore
                 // Unix epoch all match. A missing, unreadable or malformed file counts as not
                 // accepted.
                 return acceptance is not null &&
-                    acceptance.TermsRevision == "2026-11-27" &&
+                    acceptance.TermsRevision == LegalDocuments.TermsRevision &&
                     acceptance.TermsHash == LegalDocuments.TermsHash &&
                     acceptance.AcceptedAtUtc > DateTimeOffset.UnixEpoch;
             }
@@ -48,7 +48,7 @@ public sealed class TermsAcceptanceStore
         var temporaryPath = FilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(new Acceptance("2026-11-27", LegalDocuments.TermsHash, DateTimeOffset.UtcNow), new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(new Acceptance(LegalDocuments.TermsRevision, LegalDocuments.TermsHash, DateTimeOffset.UtcNow), new JsonSerializerOptions { WriteIndented = true }));
             // Overwriting by move replaces the old file in one step. The finally block removes the
             // temporary file if writing or moving failed.
             File.Move(temporaryPath, FilePath, true);

@@ -5,8 +5,6 @@
  */
 using System.Collections.Generic;
 using ScreenRecorder.Platform;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace ScreenRecorder.Settings;
 
@@ -51,9 +49,9 @@ public sealed class AppSettings
     /// <summary>
     /// Load also restores these defaults if a saved file holds null for either hotkey.
     /// </summary>
-    public ScreenRecorder.Platform.HotkeyGesture ScreenshotHotkey { get; set; } = ScreenRecorder.Platform.HotkeyGesture.DefaultScreenshot;
+    public HotkeyGesture ScreenshotHotkey { get; set; } = HotkeyGesture.DefaultScreenshot;
 
-    public ScreenRecorder.Platform.HotkeyGesture RecordingHotkey { get; set; } = ScreenRecorder.Platform.HotkeyGesture.DefaultRecording;
+    public HotkeyGesture RecordingHotkey { get; set; } = HotkeyGesture.DefaultRecording;
 
     /// <summary>
     /// Load replaces a null list from the file with an empty one, so callers can add to it without
