@@ -88,7 +88,7 @@ public sealed class UpdateClient : IDisposable
         using var response = await GetAsync(UpdateManifest.ManifestUri, total.Token);
         // The declared length is checked first, but it can be missing or wrong, so the loop below
         // counts real bytes too.
-        if (response.Content.Headers.ContentLength is > 64 * 1024)
+        if (response.Content.Headers.ContentLength is > UpdateManifest.MaxManifestBytes)
             throw new InvalidDataException("Описание обновления слишком большое.");
         await using var input = await response.Content.ReadAsStreamAsync(total.Token);
         using var output = new MemoryStream();
@@ -98,11 +98,11 @@ public sealed class UpdateClient : IDisposable
         {
             // Checked before writing: with 63,000 bytes stored, a further 8,192-byte read gives
             // 71,192, over 65,536, and throws without storing it.
-            if (output.Length + read > 64 * 1024)
+            if (output.Length + read > UpdateManifest.MaxManifestBytes)
                 throw new InvalidDataException("Описание обновления слишком большое.");
             output.Write(buffer, 0, read);
         }
-        return UpdateManifest.Parse(output.ToArray(), "beta");
+        return UpdateManifest.Parse(output.ToArray(), UpdateManifest.CurrentChannel);
     }
 
     /// <summary>Скачивает установщик во временное закрытое имя и проверяет размер по мере загрузки.</summary>
@@ -115,7 +115,7 @@ public sealed class UpdateClient : IDisposable
         UpdateFiles.EnsureSafeDirectory(directory);
         // Size must be positive for the percentage below and is capped at 500,000,000 bytes, the
         // same ceiling VerifyAsync enforces.
-        if (manifest.SizeBytes <= 0 || manifest.SizeBytes > 500_000_000L)
+        if (manifest.SizeBytes <= 0 || manifest.SizeBytes > UpdateManifest.MaxInstallerBytes)
             throw new InvalidDataException("Недопустимый размер установщика.");
         var destination = Path.Combine(directory, "ScreenRecorder-Setup.exe");
         try

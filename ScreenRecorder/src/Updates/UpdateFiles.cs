@@ -49,7 +49,7 @@ public static class UpdateFiles
     {
         // Parameters are validated before the file is touched; a SHA-256 digest is 64 hex
         // characters, 32 bytes.
-        if (size <= 0 || size > 500_000_000L || hash.Length != 64 ||
+        if (size <= 0 || size > UpdateManifest.MaxInstallerBytes || hash.Length != 64 ||
             !hash.All(Uri.IsHexDigit))
             throw new InvalidDataException("Некорректные параметры проверки установщика.");
         if (File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint))
