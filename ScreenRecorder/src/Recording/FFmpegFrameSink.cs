@@ -347,7 +347,7 @@ public sealed class FFmpegFrameSink : IVideoFrameSink, IAsyncDisposable
                      "-video_size", width + "x" + height,
                      "-framerate", fps.ToString(CultureInfo.InvariantCulture),
                      // Re-stamp frames from FFmpeg's monotonic clock while preserving real arrival
-                     // gaps. This do not request more than the capture source is actually yielding.
+                     // gaps. This does not request more than the capture source is actually yielding.
                      "-use_wallclock_as_timestamps", "1",
                      "-i", videoPipePath
                  })

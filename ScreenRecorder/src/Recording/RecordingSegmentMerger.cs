@@ -41,15 +41,15 @@ public static class RecordingSegmentMerger
     {
         // The trailing ? makes the audio map optional, and passthrough keeps frames from being
         // duplicated or dropped, so the reported frame count is the real one.
-        var (output, stream) = await RunAsync([
+        var (output, error) = await RunAsync([
             "-v", "info", "-xerror", "-i", path,
             "-map", "0:v:0", "-map", "0:a:0?",
             "-progress", "pipe:1", "-nostats", "-fps_mode", "passthrough", "-f", "null", "-"], token);
         // Only text before "Stream mapping:" is searched, so the matches come from the input
         // description.
-        var mapping = stream.Split("Stream mapping:", StringSplitOptions.None)[0];
-        var video = Regex.Match(mapping, "Video: ([^\\r\\n]+)").Groups[1].Value;
-        var audio = Regex.Match(mapping, "Audio: ([^\\r\\n]+)").Groups[1].Value;
+        var description = error.Split("Stream mapping:", StringSplitOptions.None)[0];
+        var video = Regex.Match(description, "Video: ([^\\r\\n]+)").Groups[1].Value;
+        var audio = Regex.Match(description, "Audio: ([^\\r\\n]+)").Groups[1].Value;
         // Progress is reported repeatedly, so the last frame= and out_time_us= values are the
         // totals; 30500000 µs becomes 30.5 s.
         var frame = Regex.Matches(output, @"(?m)^frame=(\d+)").Cast<Match>().LastOrDefault();
@@ -169,9 +169,9 @@ public static class RecordingSegmentMerger
     }
 
     /// <summary>
-    /// Returns standard output and standard error; Mapping holds the standard error text.
+    /// Returns standard output and standard error.
     /// </summary>
-    private static async Task<(string Output, string Mapping)> RunAsync(string[] args, CancellationToken token)
+    private static async Task<(string Output, string Error)> RunAsync(string[] args, CancellationToken token)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe"))
         { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -182,7 +182,7 @@ public static class RecordingSegmentMerger
         if (process == null) throw new IOException("Не удалось запустить FFmpeg.");
         // Both pipes are drained before waiting, so a full buffer cannot stall ffmpeg.
         var output = process.StandardOutput.ReadToEndAsync();
-        var mapping = process.StandardError.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
         try { await process.WaitForExitAsync(token); }
         catch
         {
@@ -192,7 +192,7 @@ public static class RecordingSegmentMerger
             await process.WaitForExitAsync(CancellationToken.None);
             throw;
         }
-        var message = await mapping;
+        var message = await error;
         if (process.ExitCode != 0) throw new IOException($"Проверка или сборка записи FFmpeg завершилась с кодом {process.ExitCode}.") { Data = { ["FFmpegExitCode"] = process.ExitCode } };
         // Even a run that exits with code 0 is rejected when standard error reports non-monotonic
         // timestamps.
