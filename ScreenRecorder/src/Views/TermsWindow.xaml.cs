@@ -59,30 +59,29 @@ namespace ScreenRecorder.Views
         /// " becomes a 17pt bold heading; in other blocks **text** becomes bold. For example, "a
         /// **b** c" gives Run "a ", Bold "b", Run " c".
         /// </summary>
-        private System.Windows.Documents.FlowDocument CreateDocument(string text)
+        private FlowDocument CreateDocument(string text)
         {
-            var document = new System.Windows.Documents.FlowDocument
+            var document = new FlowDocument
             {
                 FontFamily = new System.Windows.Media.FontFamily("Segoe UI"),
                 FontSize = 13.0,
                 LineHeight = 20.0,
                 Foreground = (System.Windows.Media.Brush)FindResource("TextLightBrush"),
-                PagePadding = new System.Windows.Thickness(16),
-                TextAlignment = System.Windows.TextAlignment.Left,
+                PagePadding = new Thickness(16),
+                TextAlignment = TextAlignment.Left,
                 ColumnWidth = double.PositiveInfinity
             };
 
             // Trimming first avoids an empty leading or trailing paragraph. The separator pattern
             // also accepts blank lines that contain only spaces or tabs.
-            foreach (var raw in System.Text.RegularExpressions.Regex.Split(text.Trim(), @"\r?\n\s*\r?\n"))
+            foreach (var raw in Regex.Split(text.Trim(), @"\r?\n\s*\r?\n"))
             {
-                var paragraph = new System.Windows.Documents.Paragraph { Margin = new Thickness(0, 0, 0, 12) };
+                var paragraph = new Paragraph { Margin = new Thickness(0, 0, 0, 12) };
                 if (raw.StartsWith("# "))
                 {
-                    var title = raw;
                     // Only the two-character marker is removed; ** inside a heading is not parsed
                     // and stays as literal text.
-                    paragraph.Inlines.Add(new System.Windows.Documents.Bold(new System.Windows.Documents.Run(title.Substring(2))));
+                    paragraph.Inlines.Add(new Bold(new Run(raw.Substring(2))));
                     paragraph.FontSize = 17.0;
                 }
                 else
@@ -90,16 +89,15 @@ namespace ScreenRecorder.Views
                     var last = 0;
                     // The lazy match pairs each ** with the nearest closing ** and cannot cross a
                     // line break. A ** with no partner stays as literal text.
-                    foreach (System.Text.RegularExpressions.Match match in Regex.Matches(raw, @"\*\*(.+?)\*\*"))
+                    foreach (Match match in Regex.Matches(raw, @"\*\*(.+?)\*\*"))
                     {
-                        paragraph.Inlines.Add(new System.Windows.Documents.Run(raw.Substring(last, match.Index - last)));
-                        paragraph.Inlines.Add(new System.Windows.Documents.Bold(new System.Windows.Documents.Run(match.Groups[1].Value)));
+                        paragraph.Inlines.Add(new Run(raw.Substring(last, match.Index - last)));
+                        paragraph.Inlines.Add(new Bold(new Run(match.Groups[1].Value)));
                         last = match.Index + match.Length;
                     }
-                    var currentRaw = raw;
                     // Adds the text after the last bold span, or the whole block when there was no
                     // match.
-                    paragraph.Inlines.Add(new System.Windows.Documents.Run(currentRaw.Substring(last, currentRaw.Length - last)));
+                    paragraph.Inlines.Add(new Run(raw.Substring(last, raw.Length - last)));
                 }
                 document.Blocks.Add(paragraph);
             }
