@@ -12,7 +12,7 @@ public static class LegalDocuments
 {
     public const string TermsRevision = "2026-11-27";
     public const string SupportEmail = "contact@vendor.example";
-    public const string SupportUri = "mailto:contact@vendor.example";
+    public const string SupportUri = "mailto:" + SupportEmail;
 
     public const string PrivacyStatus = "Политика конфиденциальности на согласовании";
 
